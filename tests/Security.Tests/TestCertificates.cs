@@ -1,0 +1,58 @@
+using System;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Self-signed certificates made by the tests, DER encoded.
+    /// </summary>
+    internal static class TestCertificates
+    {
+        private static readonly SecureRandom Random = new SecureRandom();
+
+        private static AsymmetricCipherKeyPair NewKeyPair()
+        {
+            RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
+            generator.Init(new KeyGenerationParameters(Random, 1024));
+            return generator.GenerateKeyPair();
+        }
+
+        internal static byte[] Create(string subject, DateTime notBefore, DateTime notAfter)
+        {
+            return Create(subject, notBefore, notAfter, NewKeyPair()).GetEncoded();
+        }
+
+        /// <summary>
+        /// A certificate valid now, with its RSA private key.
+        /// </summary>
+        internal static X509Certificate2 CreateWithPrivateKey(string subject, out RSAParameters privateKey)
+        {
+            AsymmetricCipherKeyPair keys = NewKeyPair();
+            privateKey = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)keys.Private);
+            return new X509Certificate2(Create(subject, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1), keys).GetEncoded());
+        }
+
+        private static X509Certificate Create(string subject, DateTime notBefore, DateTime notAfter, AsymmetricCipherKeyPair keys)
+        {
+            X509Name name = new X509Name(subject);
+            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(64, Random));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(notBefore.ToUniversalTime());
+            generator.SetNotAfter(notAfter.ToUniversalTime());
+            generator.SetPublicKey(keys.Public);
+            return generator.Generate(new Asn1SignatureFactory("SHA1WITHRSA", keys.Private, Random));
+        }
+    }
+}
