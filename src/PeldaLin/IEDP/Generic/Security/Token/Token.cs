@@ -88,7 +88,7 @@ namespace PeldaLin.IEDP.Generic.Security.Token
         {
             DllInvoke dll = new DllInvoke(TokenLoader.dllfile);
             GetSum fn = (GetSum)dll.Invoke("GetSum", typeof(GetSum));
-            int s = fn(3, 4);
+            int s = fn(a, b);
             dll.Dispose();	//释放对象
             return s;
         } 
