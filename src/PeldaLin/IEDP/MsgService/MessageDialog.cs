@@ -20,12 +20,7 @@ namespace PeldaLin.IEDP.MsgService
         /// <returns></returns>
         public static DialogResult Show(int code)
         {
-            string text;
-            if (!messages.TryGetValue(code, out text))
-            {
-                text = code.ToString();
-            }
-            return MessageBox.Show(text, "提示信息", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            return MessageBox.Show(messages[code], "提示信息", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
     }
 }
