@@ -14,7 +14,7 @@ using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 namespace Security.Tests
 {
     /// <summary>
-    /// Self-signed certificates made by the tests, DER encoded.
+    /// Self-signed certificates made by the tests, signed with SHA-1 as Mono's store expects (see LoadKey's test).
     /// </summary>
     internal static class TestCertificates
     {
