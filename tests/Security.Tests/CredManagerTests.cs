@@ -84,9 +84,8 @@ namespace Security.Tests
         public void GetLnCertficateStringGivesTheCertificateAsBase64()
         {
             byte[] enterprise = InsertEnterprise(EnterpriseId, DateTime.Now.AddYears(2));
-            // These calls read the CA type that was chosen last; the host chooses enterprise certificates.
-            LnEngine.caType = CAType.LN_CA;
 
+            Assert.True(CredManager.IsKeyConnected());
             Assert.Equal(Convert.ToBase64String(enterprise), CredManager.GetLnCertficateString(EnterpriseId));
             Assert.Equal(Convert.ToBase64String(enterprise), CredManager.GetLnCertficateString());
             Assert.Null(CredManager.GetLnCertficateString("91210100MA0000009Z"));
@@ -96,8 +95,8 @@ namespace Security.Tests
         public void GetLnCertLifeTimeGivesNotBeforeAndNotAfter()
         {
             X509Certificate2 enterprise = new X509Certificate2(InsertEnterprise(EnterpriseId, DateTime.Now.AddYears(2)));
-            LnEngine.caType = CAType.LN_CA;
 
+            Assert.True(CredManager.IsKeyConnected());
             Assert.Equal(new[] { enterprise.NotBefore, enterprise.NotAfter }, CredManager.GetLnCertLifeTime(EnterpriseId));
             Assert.Equal(new[] { enterprise.NotBefore, enterprise.NotAfter }, CredManager.GetLnCertLifeTime());
             Assert.Null(CredManager.GetLnCertLifeTime("91210100MA0000009Z"));

@@ -208,6 +208,7 @@ namespace PeldaLin.IEDP.Generic.Security
             LnCertificateCollection list, result;
             String dzswjId = String.Empty;
 
+            LnEngine.caType = CAType.LN_CA;
             engine = new LnEngine();
             LnCertificate cert = new LnCertificate();
 
@@ -271,6 +272,7 @@ namespace PeldaLin.IEDP.Generic.Security
             LnEngine engine;
             LnCertificateCollection list, result;
 
+            LnEngine.caType = CAType.LN_CA;
             engine = new LnEngine();
             LnCertificate cert = new LnCertificate();
 
