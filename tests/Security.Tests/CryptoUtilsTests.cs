@@ -117,19 +117,18 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Rc2EncryptsBytesAndStringsAndDecryptsBack()
+        public void Rc2EncryptsBytesAndDecryptsBackWhileStringsNeedADerivedKey()
         {
             CryptoUtils utils = new CryptoUtils();
-            byte[] key = utils.GetKey("申报口令");
-            byte[] text = Encoding.ASCII.GetBytes("RC2 data");
+            byte[] key = Encoding.ASCII.GetBytes("0123456789abcdef");
+            byte[] text = { 0x52, 0x43, 0x00, 0x32, 0x00 };
 
             byte[] encrypted = utils.EncryptRC2(text, key);
-            string encryptedString = utils.EncryptRC2("user:password");
 
-            Assert.Equal(16, key.Length);
             Assert.NotEqual(text, encrypted);
             Assert.Equal(text, utils.DecryptRC2(encrypted, key));
-            Assert.Equal("user:password", utils.DecryptRC2(encryptedString));
+            // Mono 没有 PasswordDeriveBytes.CryptDeriveKey：GetKey 报错，而不是给出全零密钥。
+            Assert.Equal("生成密钥时出现错误!", Assert.Throws<Exception>(() => utils.EncryptRC2("user:password")).Message);
             Exception error = Assert.Throws<Exception>(() => utils.DecryptRC2(new byte[5], key));
             Assert.Equal("解密时出现错误!", error.Message);
         }

@@ -106,9 +106,8 @@ namespace IEDPCommon.Crypto
 
             Console.WriteLine(cert.PublicKey.Key.ToXmlString(false));
 
-            // PrivateKey is null when the file has no private key, so this line throws before the
-            // includePrivate check runs.
-            Console.WriteLine(cert.PrivateKey.ToXmlString(false));
+            // PrivateKey is null when the file has no private key; an empty line is printed then.
+            Console.WriteLine(cert.PrivateKey?.ToXmlString(false));
 
             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
             if (includePrivate)
@@ -147,12 +146,15 @@ namespace IEDPCommon.Crypto
             Console.WriteLine("{0}Certificate to string: {1}{0}", Environment.NewLine, cert.ToString(true));
             Console.WriteLine("{0}Certificate to XML String: {1}{0}", Environment.NewLine, cert.PublicKey.Key.ToXmlString(false));
 
-            // Adds the certificate to the default store and removes it again. This needs write
-            // access to that store.
+            // Adds the certificate to the default store and removes it again, unless it is already
+            // there. This needs write access to that store.
             X509Store st = new X509Store();
             st.Open(OpenFlags.MaxAllowed);
-            st.Add(cert);
-            st.Remove(cert);
+            if (!st.Certificates.Contains(cert))
+            {
+                st.Add(cert);
+                st.Remove(cert);
+            }
             st.Close();
         }
     }

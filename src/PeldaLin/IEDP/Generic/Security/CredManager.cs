@@ -529,6 +529,7 @@ namespace PeldaLin.IEDP.Generic.Security
             {
                 TokenPrompt prompt = new TokenPrompt(false);
                 DialogResult dr = prompt.ShowDialog();
+                prompt.Dispose();
                 if (dr == DialogResult.OK)
                 {
                     if (IsLnKeyConnected())
@@ -566,6 +567,7 @@ namespace PeldaLin.IEDP.Generic.Security
             {
                 TokenPrompt prompt = new TokenPrompt(false);
                 DialogResult dr = prompt.ShowDialog();
+                prompt.Dispose();
                 if (dr == DialogResult.OK)
                 {
                     if (IsKeyConnected())

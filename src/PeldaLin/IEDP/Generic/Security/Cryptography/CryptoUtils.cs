@@ -364,8 +364,9 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
                 PasswordDeriveBytes pdb = new PasswordDeriveBytes(password, IVsalt);  //PasswordDeriveBytes通过返回派生自密码的密钥
                 passBytes = pdb.CryptDeriveKey("RC2", "SHA1", 128, myRC2.IV);    //返回生成的指定的RC2密钥
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new Exception("生成密钥时出现错误!", ex);
             }
             return passBytes;
         }
@@ -417,18 +418,8 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
                 MemoryStream ms = new MemoryStream(pToEncrypt);
                 CryptoStream cs = new CryptoStream(ms, ict, CryptoStreamMode.Read);
                 temp = new byte[pToEncrypt.Length];
-                cs.Read(temp, 0, pToEncrypt.Length);
-
-                //删除尾部的空字符串
-                int tempEmpty = 0;
-                for (int i = 0; i < temp.Length; i++)
-                {
-                    if (temp[i] == 0x00)
-                    {
-                        tempEmpty = i;
-                        break;
-                    }
-                }
+                //只保留解密出的字节，去掉缓冲区尾部
+                int tempEmpty = cs.Read(temp, 0, pToEncrypt.Length);
                 result = new byte[tempEmpty];
                 for (int i = 0; i < tempEmpty; i++)
                 {
@@ -452,7 +443,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
             CryptoUtils cu = new CryptoUtils();
             string key = "RC2_PASSWORD_PLACEHOLDER";
             byte[] byKey = cu.GetKey(key);
-            byte[] enByte = System.Text.Encoding.ASCII.GetBytes(decStr);
+            byte[] enByte = System.Text.Encoding.UTF8.GetBytes(decStr);
             byte[] result = cu.EncryptRC2(enByte, byKey);
             return Convert.ToBase64String(result);
         }
@@ -469,7 +460,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
             byte[] byKey = cu.GetKey(key);
             byte[] enByte = System.Convert.FromBase64String(encStr);
             byte[] result = cu.DecryptRC2(enByte, byKey);
-            return System.Text.Encoding.ASCII.GetString(result);
+            return System.Text.Encoding.UTF8.GetString(result);
         }
 
         #endregion
