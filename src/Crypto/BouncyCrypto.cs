@@ -8,7 +8,8 @@ namespace Crypto
 {
 	public class BouncyCrypto
 	{
-		static ByteArray Key { get; set; }
+		static ByteArray DefaultKey { get; set; }
+		ByteArray Key { get; set; } = DefaultKey;
 		ByteArray Vector { get; set; }
 
 		static BouncyCrypto()
@@ -16,7 +17,7 @@ namespace Crypto
 			CommandLineArguments args = new CommandLineArguments();
 			if (!args.Exists("key"))
 			{
-				Key = new ByteArray("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00",
+				DefaultKey = new ByteArray("00 00 00 00 00 00 00 00 00 00 00 00 00 00 00 00",
 									' ');
 			}
 			else
@@ -26,7 +27,7 @@ namespace Crypto
 				{
 					value = @"00.00.00.00.00.00.00.00.00.00.00.00.00.00.00.00";
 				}
-				Key = new ByteArray(value, '.');
+				DefaultKey = new ByteArray(value, '.');
 			}
 		}
 
@@ -34,9 +35,8 @@ namespace Crypto
 							ByteArray shortAddress,
 							int frameCount)
 		{
-			Vector = new ByteArray(14);
+			Vector = new ByteArray(13);
 			int j = 0;
-			Vector.Data[j++] = 1;
 			Vector.Data[j++] = panId.Data[1];
 			Vector.Data[j++] = panId.Data[0];
 			Vector.Data[j++] = shortAddress.Data[1];
@@ -57,9 +57,8 @@ namespace Crypto
 							ushort shortAddress,
 							int frameCount)
 		{
-			Vector = new ByteArray(14);
+			Vector = new ByteArray(13);
 			int j = 0;
-			Vector.Data[j++] = 1;
 			byte[] data = BitConverter.GetBytes(panId);
 			Vector.Data[j++] = data[1];
 			Vector.Data[j++] = data[0];
@@ -86,9 +85,8 @@ namespace Crypto
 							int frameCount)
 		{
 			Key = new ByteArray(key);
-			Vector = new ByteArray(14);
+			Vector = new ByteArray(13);
 			int j = 0;
-			Vector.Data[j++] = 1;
 			byte[] data = BitConverter.GetBytes(panId);
 			Vector.Data[j++] = data[1];
 			Vector.Data[j++] = data[0];
@@ -123,9 +121,9 @@ namespace Crypto
 			CcmBlockCipher modeBlockCipher = new CcmBlockCipher(new AesFastEngine());
 			CcmParameters modeCipherParameters = new CcmParameters(new
 				KeyParameter(Key.Data),
-				0,
+				32,
 				Vector.Data,
-				ba.Data);
+				null);
 			modeBlockCipher.Init(true, modeCipherParameters);
 
 			byte[] cipherText = new byte[modeBlockCipher.GetOutputSize(ba.Length)];
@@ -149,9 +147,9 @@ namespace Crypto
 																AesFastEngine());
 			CcmParameters modeCipherParameters = new CcmParameters(new
 				KeyParameter(Key.Data),
-				0,
+				32,
 				Vector.Data,
-				encodedData.Data);
+				null);
 			modeBlockCipher.Init(false, modeCipherParameters);
 
 			byte[] plainText = new byte[modeBlockCipher.GetOutputSize(encodedData.Length)];

@@ -375,9 +375,8 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
             // get the public key algid associated with the signature algorithm
             int[] extraInfo = info.ExtraInfo();
-            // Exactly one word is required here, stricter than FindPublicKeyAlgorithmOid, which
-            // accepts one or more.
-            if (extraInfo == null || extraInfo.Length != 1)
+            // As in FindPublicKeyAlgorithmOid, one or more words are accepted and word 0 is used.
+            if (extraInfo == null || extraInfo.Length < 1)
             {
                 return NTE_BAD_ALGID;
             }

@@ -197,7 +197,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
             UInt32 lpSize = (uint)pbCertEncoded.Length;
             m_pUserCert = NativeMethods.CertCreateCertificateContext(dwCertEncodingType, pbCertEncoded, lpSize);
             // Returns 0 on success, otherwise the HRESULT built from the last Win32 error.
-            if (m_pUserCert == null) {
+            if (m_pUserCert == null || m_pUserCert.IsInvalid) {
                 return AtlMethods.AtlHresultFromLastError();
             }
             return 0;
@@ -317,6 +317,13 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                     return AtlMethods.AtlHresultFromLastError();
                 }
             }
+            // A name that does not fit is cut to the buffer without an error, so a full buffer is
+            // filled again at the size that a call without a buffer reports.
+            if (num == cwchCount) {
+                cwchCount = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, null, 0);
+                sb.EnsureCapacity((int)cwchCount);
+                NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, sb, cwchCount);
+            }
 
             pszNameString = sb.ToString();
             return 0;
@@ -327,9 +334,9 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
             uint cwchCount = 256;
             var sb = new StringBuilder((int)cwchCount);
             Encoding enc = System.Text.Encoding.ASCII;
-            // The attribute OID is handed over as ASCII bytes. A null OID passes no type
-            // parameter, which the email, display, DNS, URL and UPN name types use.
-            byte[] pvStructInfo = pvTypePara == null ? null : enc.GetBytes(pvTypePara);
+            // The attribute OID is handed over as zero-terminated ASCII bytes. A null OID passes no
+            // type parameter, which the email, display, DNS, URL and UPN name types use.
+            byte[] pvStructInfo = pvTypePara == null ? null : enc.GetBytes(pvTypePara + "\0");
             pszNameString = "";
             uint num = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
             if (num == 0) {
@@ -344,6 +351,11 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 else {
                     return AtlMethods.AtlHresultFromLastError();
                 }
+            }
+            if (num == cwchCount) {
+                cwchCount = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, null, 0);
+                sb.EnsureCapacity((int)cwchCount);
+                NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
             }
             pszNameString = sb.ToString();
             return 0;

@@ -48,9 +48,8 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 }
             }
 
-            // The decoded structure may hold pointers into this same array, so the trim must keep
-            // it whole, and those pointers stay valid only while the bytes do not move.
-            Array.Resize<Byte>(ref pvStructInfo, (int)cbStructInfo);
+            // The decoded structure may hold pointers into this same array, so it is not trimmed
+            // into a copy, and those pointers stay valid only while the bytes do not move.
             return WinError.S_OK;
         }
     }

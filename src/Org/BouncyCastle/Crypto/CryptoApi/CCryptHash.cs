@@ -342,8 +342,8 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			if (!NativeMethods.CryptVerifySignature(m_hHash, pbSignature, (uint)pbSignature.Length,
 				PubKey.GetHandle, null, dwFlags))
 			{
-				// The reversal is done in place. On this path the caller's array stays reversed,
-				// whether or not the second attempt passes.
+				// The reversal is done on a copy, so the caller's array keeps its order.
+				pbSignature = (byte[])pbSignature.Clone();
 				Array.Reverse(pbSignature);
 				if (!NativeMethods.CryptVerifySignature(m_hHash, pbSignature, (uint)pbSignature.Length,
 					PubKey.GetHandle, null, dwFlags))

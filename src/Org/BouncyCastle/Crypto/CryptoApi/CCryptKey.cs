@@ -376,11 +376,13 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 if (Marshal.GetLastWin32Error() == 234L)
                 {
                     // resize to required length
-                    Array.Resize(ref pbCipherText, (int)dwDataLen);
+                    dwReserveLen = dwDataLen;
+                    Array.Resize(ref pbCipherText, (int)dwReserveLen);
+                    dwDataLen = (uint)pbPlainText.Length;
 
-                    // ERROR_MORE_DATA (234) means the buffer was too small and dwDataLen now holds
-                    // the size the call needs, so the buffer is resized to that and the call is
-                    // made again.
+                    // ERROR_MORE_DATA (234) means the buffer was too small and dwDataLen held the
+                    // size the call needs, so the buffer is resized to that and the call is made
+                    // again with the plain-text length.
                     if (!NativeMethods.CryptEncrypt(
                         m_hKey,
                         Hash.GetHandle,

@@ -543,7 +543,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			uint cbEncodedToBeSigned,
 			IntPtr pSignatureAlgorithm,
 			IntPtr pvHashAuxInfo,
-			byte[] pbSignature)
+			out byte[] pbSignature)
 		{
 			if (m_hProv == null || m_hProv.IsInvalid || m_hProv.IsClosed)
 			{

@@ -13,8 +13,8 @@ namespace Org.BouncyCastle.Crypto.Tls
             if (!NamedCurve.IsValid(namedCurve))
                 return null;
 
-            string name = namedCurve.ToString();
-            var x9 = Asn1.Sec.SecNamedCurves.GetByName(name);
+            string name = TlsEccUtilities.GetNameOfNamedCurve(namedCurve);
+            var x9 = name == null ? null : Asn1.Sec.SecNamedCurves.GetByName(name);
             if (x9 == null)
                 return null;
 
