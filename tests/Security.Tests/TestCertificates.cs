@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1.X509;
@@ -33,12 +34,18 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// A certificate valid now, with its RSA private key.
+        /// A certificate valid now, with its RSA private key. Mono's store cannot hand over a private
+        /// key that has a field starting with a zero byte, so such a key is made again.
         /// </summary>
         internal static X509Certificate2 CreateWithPrivateKey(string subject, out RSAParameters privateKey)
         {
-            AsymmetricCipherKeyPair keys = NewKeyPair();
-            privateKey = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)keys.Private);
+            AsymmetricCipherKeyPair keys;
+            do
+            {
+                keys = NewKeyPair();
+                privateKey = DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)keys.Private);
+            }
+            while (new[] { privateKey.D, privateKey.P, privateKey.Q, privateKey.DP, privateKey.DQ, privateKey.InverseQ }.Any(field => field[0] == 0));
             return new X509Certificate2(Create(subject, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(1), keys).GetEncoded());
         }
 
