@@ -51,10 +51,6 @@ namespace Lnca.Cryptography
     {
         private const string DateFormat = "yyyy-MM-dd HH:mm:ss";
 
-        public LnCertificate()
-        {
-        }
-
         public LnCertificate(byte[] rawData)
             : base(rawData)
         {

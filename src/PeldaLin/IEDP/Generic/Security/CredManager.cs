@@ -43,7 +43,7 @@ namespace PeldaLin.IEDP.Generic.Security
         public static X509Certificate GetLnCertficate(String id)
         {
             LnEngine engine;
-            LnCertificateCollection list, result;
+            LnCertificateCollection result;
 
             String dzswjId = String.Empty;
 
@@ -55,7 +55,6 @@ namespace PeldaLin.IEDP.Generic.Security
                 LnEngine.caType = CAType.LN_CA;
 
                 engine = new LnEngine();
-                LnCertificate cert = new LnCertificate();
                 LnCertificateCollection certs = new LnCertificateCollection(engine);
                 certs.InitCert();
                 // Only certificates valid at this moment are searched, so an expired certificate
@@ -81,7 +80,6 @@ namespace PeldaLin.IEDP.Generic.Security
                 LnEngine.caType = CAType.PWD;
 
                 engine = new LnEngine();
-                LnCertificate cert = new LnCertificate();
                 LnCertificateCollection certs = new LnCertificateCollection(engine);
                 certs.InitCert();
                 result = certs.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
@@ -132,7 +130,6 @@ namespace PeldaLin.IEDP.Generic.Security
             caType = CAType.LN_CA;
 
             LnEngine engine;
-            LnCertificateCollection list;
 
             String dzswjId = String.Empty;
 
@@ -205,12 +202,11 @@ namespace PeldaLin.IEDP.Generic.Security
             String certstring = String.Empty;
 
             LnEngine engine;
-            LnCertificateCollection list, result;
+            LnCertificateCollection result;
             String dzswjId = String.Empty;
 
             LnEngine.caType = CAType.LN_CA;
             engine = new LnEngine();
-            LnCertificate cert = new LnCertificate();
 
             LnCertificateCollection certs = new LnCertificateCollection(engine);
 
@@ -270,11 +266,9 @@ namespace PeldaLin.IEDP.Generic.Security
             DateTime[] lDateTimes = new DateTime[2];
 
             LnEngine engine;
-            LnCertificateCollection list, result;
 
             LnEngine.caType = CAType.LN_CA;
             engine = new LnEngine();
-            LnCertificate cert = new LnCertificate();
 
             LnCertificateCollection certs = new LnCertificateCollection(engine);
             certs.InitCert();
@@ -314,7 +308,7 @@ namespace PeldaLin.IEDP.Generic.Security
             bool stat = false;
 
             LnEngine engine;
-            LnCertificateCollection list, result;
+            LnCertificateCollection result;
 
             string dzswjId = string.Empty;
 
@@ -401,7 +395,6 @@ namespace PeldaLin.IEDP.Generic.Security
             bool stat = false;
 
             LnEngine engine;
-            LnCertificateCollection list, result;
 
             string dzswjId = string.Empty;
 
