@@ -21,7 +21,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         private System.Security.Cryptography.RSAParameters rsaPublicParams;//公钥
         private System.Security.Cryptography.RSAParameters rsaPrivateParams;//私钥
         private static byte[] Key = new byte[24];
-        private static byte[] IV1 = new byte[8];   //此指令为用全0数据做初值向量
+        private static byte[] IV = new byte[8];   //此指令为用全0数据做初值向量
         //秘钥对
         public System.Security.Cryptography.RSAParameters PrivatePrarmeters { get { return rsaPrivateParams; } set { rsaPrivateParams = value; } }
         public System.Security.Cryptography.RSAParameters PublicParameters { get { return rsaPublicParams; } set { rsaPublicParams = value; } }
@@ -71,11 +71,9 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         /// <returns>解密后数据</returns>
         public byte[] DecryptDataB(System.Security.Cryptography.RSAParameters rsaParams, byte[] encrypted)
         {
-            byte[] toReturn = null;
             System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider();
             rsa.ImportParameters(rsaParams);
-            toReturn = rsa.Decrypt(encrypted, false);
-            return toReturn;
+            return rsa.Decrypt(encrypted, false);
         }
 
         /// <summary>
@@ -86,14 +84,10 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         /// <returns>解密后数据</returns>
         public string  DecryptData(System.Security.Cryptography.RSAParameters rsaParams, byte[] encrypted)
         {
-            byte[] toReturn = null;
-            string str = null;
             System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider();
 
             rsa.ImportParameters(rsaParams);
-            toReturn = rsa.Decrypt(encrypted, false);
-            str = enc.GetString(toReturn);
-            return str;
+            return enc.GetString(rsa.Decrypt(encrypted, false));
         }
 
         /// <summary>
@@ -135,8 +129,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         public byte[] GetHash(byte[] data)
         {
             SHA1CryptoServiceProvider sha1Cryp = new SHA1CryptoServiceProvider();
-            byte[] myhash = sha1Cryp.ComputeHash(data);
-            return myhash;
+            return sha1Cryp.ComputeHash(data);
 		}
 
 
@@ -148,12 +141,10 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         /// <returns></returns>
         public static byte[] SignMessage(byte[] message, RSAParameters privkey)
 		{
-			byte[] new_sig;
 			RSACryptoServiceProvider cryptRSASign = new RSACryptoServiceProvider();
 			cryptRSASign.ImportParameters(privkey);
 			
-			new_sig = cryptRSASign.SignData(message, new SHA1CryptoServiceProvider());
-			return new_sig;
+			return cryptRSASign.SignData(message, new SHA1CryptoServiceProvider());
 		}
 		
         /// <summary>
@@ -166,12 +157,10 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         public static bool VerifyMessageSignature(byte[] message, 
 			byte[] sig, RSAParameters pubkey)
 		{
-			bool success = false;
 			RSACryptoServiceProvider cryptRSA = new RSACryptoServiceProvider();
 			cryptRSA.ImportParameters(pubkey);
-			success = cryptRSA.VerifyData(message, 
+			return cryptRSA.VerifyData(message, 
 				new SHA1CryptoServiceProvider(), sig);
-			return (success);
 		}
 
         /// <summary>
@@ -192,7 +181,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
 				if (thumbPrint.ToLower() == storeCertificate.Thumbprint.ToLower())
 				{
 					//provides the private and public key
-					RSACryptoServiceProvider pubKey = new RSACryptoServiceProvider();
+					RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 					if (includePrivate)
 					{
 						//Make sure there is a private key
@@ -200,15 +189,15 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
 						{
 							throw new ArgumentException("没有发现私钥");
 						}
-						pubKey.FromXmlString(storeCertificate.PrivateKey.ToXmlString(true));		//由xml字符串返回RSA值
+						rsa.FromXmlString(storeCertificate.PrivateKey.ToXmlString(true));		//由xml字符串返回RSA值
 						Console.WriteLine(storeCertificate.PublicKey.Key.ToXmlString(false));
 					}
 					else
 					{
 						//provides public key
-                        pubKey.FromXmlString(storeCertificate.PublicKey.Key.ToXmlString(false));		//由xml字符串返回RSA值
+                        rsa.FromXmlString(storeCertificate.PublicKey.Key.ToXmlString(false));		//由xml字符串返回RSA值
 					}
-					return pubKey;
+					return rsa;
 				}
 			}
 			throw new ApplicationException("未发现指定证书");
@@ -318,13 +307,12 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         public byte[] EncryptDES3(byte[] pToEncrypt,byte[] pKey)
         {
             TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider();
-            byte[] inputByteArray = pToEncrypt;
             des.Key = pKey;
             des.Mode = CipherMode.ECB;
-            des.IV = IV1;
+            des.IV = IV;
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, des.CreateEncryptor(), CryptoStreamMode.Write);
-            cs.Write(inputByteArray, 0, inputByteArray.Length);
+            cs.Write(pToEncrypt, 0, pToEncrypt.Length);
             cs.FlushFinalBlock();
 
             return ms.ToArray();
@@ -339,13 +327,12 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
         public byte[] DecryptDES3(byte[] pToDecrypt, byte[] pKey)
         {
             TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider();
-            byte[] inputByteArray = pToDecrypt;
             des.Key = pKey;
             des.Mode = CipherMode.ECB;
-            des.IV = IV1;
+            des.IV = IV;
             MemoryStream ms = new MemoryStream();
             CryptoStream cs = new CryptoStream(ms, des.CreateDecryptor(), CryptoStreamMode.Write);
-            cs.Write(inputByteArray, 0, inputByteArray.Length);
+            cs.Write(pToDecrypt, 0, pToDecrypt.Length);
             cs.FlushFinalBlock();
             
             return ms.ToArray();
@@ -383,9 +370,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
             try
             {
                 System.Security.Cryptography.RC2CryptoServiceProvider provider = new RC2CryptoServiceProvider();
-                byte[] sKey = pKey; //key设置
-                byte[] sIV = IV1;
-                ICryptoTransform ict = provider.CreateEncryptor(sKey, sIV);
+                ICryptoTransform ict = provider.CreateEncryptor(pKey, IV);
                 MemoryStream ms = new MemoryStream();
                 CryptoStream cs = new CryptoStream(ms, ict, CryptoStreamMode.Write);
                 cs.Write(pToEncrypt, 0, pToEncrypt.Length);
@@ -412,9 +397,7 @@ namespace PeldaLin.IEDP.Generic.Security.Cryptography
             try
             {
                 RC2CryptoServiceProvider provider = new RC2CryptoServiceProvider();
-                byte[] sKey = pKey; //key设置
-                byte[] sIV = IV1;
-                ICryptoTransform ict = provider.CreateDecryptor(sKey, sIV);
+                ICryptoTransform ict = provider.CreateDecryptor(pKey, IV);
                 MemoryStream ms = new MemoryStream(pToEncrypt);
                 CryptoStream cs = new CryptoStream(ms, ict, CryptoStreamMode.Read);
                 temp = new byte[pToEncrypt.Length];
