@@ -1,6 +1,4 @@
 using System;
-using System.Xml.XPath;
-using System.Xml.Serialization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using PeldaLin.IEDP.IOService;
@@ -61,12 +59,12 @@ namespace PeldaLin.IEDP.Generic.Security.Token
         }
         #endregion
 
-        #region ====Dell调用示例====
+        #region ====Dll调用示例====
         /// <summary>
         /// 读kernel.dll实例
         /// </summary>
         /// <param name="args"></param> 
-        static void Main1(string[] args)
+        static void FullScreenExample(string[] args)
         {
             DllInvoke dll = new DllInvoke("kernel32.dll");
             int mode;
@@ -124,13 +122,13 @@ namespace PeldaLin.IEDP.Generic.Security.Token
             , int isPirvate
             , string pin)
         {
-            DllInvoke _dll = new DllInvoke(TokenLoader.dllfile);
-            DataImports _fn = (DataImports)_dll.Invoke("DataImports",
+            DllInvoke dll = new DllInvoke(TokenLoader.dllfile);
+            DataImports fn = (DataImports)dll.Invoke("DataImports",
                 typeof(DataImports));
-            uint _status = _fn(appName, labelName, data, isPirvate, pin);
-            _dll.Dispose();	//释放对象
+            uint status = fn(appName, labelName, data, isPirvate, pin);
+            dll.Dispose();	//释放对象
 
-            return _status;
+            return status;
         }
 
         /// <summary>
@@ -207,7 +205,7 @@ namespace PeldaLin.IEDP.Generic.Security.Token
             return status;
         }
 
-        #region 非托符方法映射
+        #region 非托管方法映射
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
         private delegate uint DataExports(string appName,
