@@ -16,10 +16,7 @@ namespace IEDPCommon.Crypto
         /// </summary>
         public void ReadCertFromPfx(string filename, string password)
         {
-            var path = filename;
-
-
-            X509Certificate cert = new X509Certificate(path, password);
+            X509Certificate cert = new X509Certificate(filename, password);
             ////Get the certificate as an array of bytes.
             byte[] rawData = cert.Export(X509ContentType.Cert);
 
@@ -38,9 +35,7 @@ namespace IEDPCommon.Crypto
         /// </summary>
         public void ReadCertFromCer(string filename)
         {
-            var path = filename;
-
-            X509Certificate cert = new X509Certificate(path);
+            X509Certificate cert = new X509Certificate(filename);
 
             // 数据是否可读
             var info = cert.ToString(true);
@@ -100,9 +95,7 @@ namespace IEDPCommon.Crypto
         public RSACryptoServiceProvider LoadKeysFromPfx(string filename, bool includePrivate)
         {
 
-            var path = filename;
-
-            X509Certificate2 cert = new X509Certificate2(path);
+            X509Certificate2 cert = new X509Certificate2(filename);
 
             Console.WriteLine(cert.PublicKey.Key.ToXmlString(false));
 
@@ -131,7 +124,6 @@ namespace IEDPCommon.Crypto
         public void GetCertInfo(string filename)
         {
             X509Certificate2 cert = new X509Certificate2(filename);
-            X509Certificate2 cert1 = new X509Certificate2();
 
             Console.WriteLine("{0}Subject: {1}{0}", Environment.NewLine, cert.Subject);
             Console.WriteLine("{0}Issuer: {1}{0}", Environment.NewLine, cert.Issuer);
