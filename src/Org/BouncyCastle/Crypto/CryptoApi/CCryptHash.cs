@@ -203,10 +203,10 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			pbData = new byte[dwLen];
 			if (!NativeMethods.CryptGetHashParam(m_hHash, dwParam, pbData, ref dwLen, dwFlags))
 			{
-				// If the call fails with error 234, the buffer is grown to the length reported in
+				// If the call fails with ERROR_MORE_DATA, the buffer is grown to the length reported in
 				// dwLen and the call is retried once. On success the array is trimmed to dwLen,
 				// for example 20 bytes for a 160-bit hash value.
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					Array.Resize<byte>(ref pbData, (int)dwLen);
 					if (!NativeMethods.CryptGetHashParam(m_hHash, dwParam, pbData, ref dwLen, dwFlags))
@@ -262,10 +262,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 		public int GetAlgId(
 			out uint pAlgId)
 		{
-			uint pbData;
-			int hr = GetParam(NativeMethods.HP_ALGID, out pbData, 0);
-			pAlgId = pbData;
-			return hr;
+			return GetParam(NativeMethods.HP_ALGID, out pAlgId, 0);
 		}
 
 		public int GetSize(
@@ -303,7 +300,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
 			if (!NativeMethods.CryptSignHash(m_hHash, dwKeySpec, null, dwFlags, pbSignature, ref dwLen))
 			{
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					Array.Resize<byte>(ref pbSignature, (int)dwLen);
 					if (!NativeMethods.CryptSignHash(m_hHash, dwKeySpec, null, dwFlags, pbSignature, ref dwLen))

@@ -372,8 +372,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 ref dwDataLen,
                 dwReserveLen))
             {
-                // ERROR_MORE_DATA == 234L
-                if (Marshal.GetLastWin32Error() == 234L)
+                if (Marshal.GetLastWin32Error() == Win32Error.ERROR_MORE_DATA)
                 {
                     // resize to required length
                     dwReserveLen = dwDataLen;
@@ -605,8 +604,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 pbData,
                 ref dwBlobLen))
             {
-                // ERROR_MORE_DATA == 234L
-                if (Marshal.GetLastWin32Error() == 234L)
+                if (Marshal.GetLastWin32Error() == Win32Error.ERROR_MORE_DATA)
                 {
                     // resize to required length
                     Array.Resize(ref pbData, (int)dwBlobLen);
@@ -685,8 +683,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 pbData,
                 ref dwBlobLen))
             {
-                // ERROR_MORE_DATA == 234L
-                if (Marshal.GetLastWin32Error() == 234L)
+                if (Marshal.GetLastWin32Error() == Win32Error.ERROR_MORE_DATA)
                 {
                     // resize to required length
                     Array.Resize(ref pbData, (int)dwBlobLen);
@@ -797,8 +794,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                 pbData,
                 ref dwBlobLen))
             {
-                // ERROR_MORE_DATA == 234L
-                if (Marshal.GetLastWin32Error() == 234L)
+                if (Marshal.GetLastWin32Error() == Win32Error.ERROR_MORE_DATA)
                 {
                     // resize to required length
                     Array.Resize(ref pbData, (int)dwBlobLen);
@@ -972,8 +968,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
             if (!NativeMethods.CryptGetKeyParam_LPSTR(m_hKey, dwParam, sbTemp, ref cbData, dwFlags))
             {
-                // ERROR_MORE_DATA == 234L
-                if (Marshal.GetLastWin32Error() == 234L)
+                if (Marshal.GetLastWin32Error() == Win32Error.ERROR_MORE_DATA)
                 {
                     // resize to required length
                     sbTemp.EnsureCapacity((int)cbData);
@@ -1129,14 +1124,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 		/// <returns></returns>
 		public int GetAlgId(out uint pAlgId)
 		{
-			uint AlgId;
-
-			// Read into a local and copied to the out parameter, which is therefore set even when
-			// the query fails.
-			int retVal = GetParam((uint)ParametersType.KP_ALGID, out AlgId, 0);
-			pAlgId = AlgId;
-
-			return retVal;
+			return GetParam((uint)ParametersType.KP_ALGID, out pAlgId, 0);
 		}
 
 		/// <summary>

@@ -195,14 +195,14 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 				throw new ObjectDisposedException("m_hProv");
 			}
 
-			// Starts with a 256-byte buffer. If the call fails with error 234, the buffer is grown
+			// Starts with a 256-byte buffer. If the call fails with ERROR_MORE_DATA, the buffer is grown
 			// to the length written back into dwLen and the call is retried once. Any other error
 			// returns at once.
 			uint dwLen = 256;
 			pbData = new byte[dwLen];
 			if (!NativeMethods.CryptGetProvParam(m_hProv, dwParam, pbData, ref dwLen, dwFlags))
 			{
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					Array.Resize<byte>(ref pbData, (int)dwLen);
 					if (!NativeMethods.CryptGetProvParam(m_hProv, dwParam, pbData, ref dwLen, dwFlags))
@@ -258,7 +258,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			pbData = "";
 			if (!NativeMethods.CryptGetProvParam_LPSTR(m_hProv, dwParam, szBuf, ref dwLen, dwFlags))
 			{
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					// Grows the same builder to the reported length before the single retry.
 					szBuf.EnsureCapacity((int)dwLen);
@@ -447,7 +447,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			pInfo = new byte[dwInfoLen];
 			if (!NativeMethods.CryptExportPublicKeyInfo(m_hProv, dwKeySpec, dwCertEncodingType, pInfo, ref dwInfoLen))
 			{
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					Array.Resize<byte>(ref pInfo, (int)dwInfoLen);
 					if (!NativeMethods.CryptExportPublicKeyInfo(m_hProv, dwKeySpec, dwCertEncodingType, pInfo, ref dwInfoLen))
@@ -473,7 +473,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 		public int GetSelectContainer(out string szBuf, bool bFullyQualified)
 		{
 			// The flag value and parameter number are passed to the provider unchanged.
-			uint dwFlags = bFullyQualified ? (uint)16 : (uint)0;
+			uint dwFlags = bFullyQualified ? 16u : 0u;
 			return GetParamLPSTR(110, out szBuf, dwFlags);
 		}
 
@@ -556,7 +556,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
 			if (!NativeMethods.CryptSignCertificate(m_hProv, dwKeySpec, dwCertEncodingType, pbEncodedToBeSigned, cbEncodedToBeSigned, pSignatureAlgorithm, pvHashAuxInfo, pbSignature, ref cbSignature))
 			{
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					Array.Resize<byte>(ref pbSignature, (int)cbSignature);
 					if (!NativeMethods.CryptSignCertificate(m_hProv, dwKeySpec, dwCertEncodingType, pbEncodedToBeSigned, cbEncodedToBeSigned, pSignatureAlgorithm, pvHashAuxInfo, pbSignature, ref cbSignature))
@@ -595,7 +595,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
 			if (!NativeMethods.CryptSignAndEncodeCertificate(m_hProv, dwKeySpec, dwCertEncodingType, lpszStructType, pvStructInfo, pSignatureAlgorithm, pvHashAuxInfo, pbEncoded, ref cbEncoded))
 			{
-				if (234 == Marshal.GetLastWin32Error())
+				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{
 					Array.Resize<byte>(ref pbEncoded, (int)cbEncoded);
 					if (!NativeMethods.CryptSignAndEncodeCertificate(m_hProv, dwKeySpec, dwCertEncodingType, lpszStructType, pvStructInfo, pSignatureAlgorithm, pvHashAuxInfo, pbEncoded, ref cbEncoded))
