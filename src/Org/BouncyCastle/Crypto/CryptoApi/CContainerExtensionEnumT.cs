@@ -9,67 +9,67 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
 		public unsafe int Enum(CCryptProv prov)
 		{
-			uint num2;
-			uint dwParam = 1u;
-			uint dwNoIV = 133u;
-			uint pbData = 0u;
-			byte[] numArray = null;
-			int num3 = 0;
+			uint cbData;
+			uint dwFlags = 1u;
+			uint dwParam = 133u;
+			uint cbBuffer = 0u;
+			byte[] pbData = null;
+			int hr = 0;
 			// The first call passes no buffer, only to learn the size, which is then reused for
 			// every later item.
-			if (!NativeMethods.CryptGetProvParam(prov.GetHandle, dwNoIV, numArray, ref pbData, dwParam))
+			if (!NativeMethods.CryptGetProvParam(prov.GetHandle, dwParam, pbData, ref cbBuffer, dwFlags))
 			{
-				num3 = AtlMethods.AtlHresultFromLastError();
+				hr = AtlMethods.AtlHresultFromLastError();
 			}
 			// Code 259 is read as the end of the list, so an empty container returns success.
-			if (WinError.HRESULT_FROM_WIN32(259u) == num3)
+			if (WinError.HRESULT_FROM_WIN32(259u) == hr)
 			{
 				return 0;
 			}
-			if (WinError.FAILED(num3))
+			if (WinError.FAILED(hr))
 			{
-				return num3;
+				return hr;
 			}
-			numArray = new byte[(long) pbData];
-			while (num3 == 0)
+			pbData = new byte[cbBuffer];
+			while (hr == 0)
 			{
-				num2 = pbData;
-				if (!NativeMethods.CryptGetProvParam(prov.GetHandle, dwNoIV, numArray, ref num2, dwParam))
+				cbData = cbBuffer;
+				if (!NativeMethods.CryptGetProvParam(prov.GetHandle, dwParam, pbData, ref cbData, dwFlags))
 				{
-					num3 = AtlMethods.AtlHresultFromLastError();
+					hr = AtlMethods.AtlHresultFromLastError();
 				}
-				if (WinError.HRESULT_FROM_WIN32(259u) == num3)
+				if (WinError.HRESULT_FROM_WIN32(259u) == hr)
 				{
 					return 0;
 				}
-				if (WinError.FAILED(num3))
+				if (WinError.FAILED(hr))
 				{
-					return num3;
+					return hr;
 				}
 				string strOid;
 				Byte[] buffer;
-				bool _bCritical;
-				fixed (byte* pBuffer = numArray)
+				bool bCritical;
+				fixed (byte* pBuffer = pbData)
 				{
 					// Layout: an 8-byte header, then cbExtension value bytes, then the ANSI OID
 					// string.
 					CONTAINER_EXTENSION* se = (CONTAINER_EXTENSION*) pBuffer;
 					int length = (int) se->cbExtension;
-					_bCritical = se->bCritical;
-					var p = AtlMethods.AddOffset((IntPtr) pBuffer, 8);
+					bCritical = se->bCritical;
+					var pValue = AtlMethods.AddOffset((IntPtr) pBuffer, 8);
 					buffer = new byte[length];
-					Marshal.Copy(p, buffer, 0, length);
-					var ptr2 = AtlMethods.AddOffset((IntPtr) pBuffer, 8 + length);
-					strOid = Marshal.PtrToStringAnsi(ptr2);
+					Marshal.Copy(pValue, buffer, 0, length);
+					var pOid = AtlMethods.AddOffset((IntPtr) pBuffer, 8 + length);
+					strOid = Marshal.PtrToStringAnsi(pOid);
 				}
-				var ext = new X509Extension(strOid, buffer, _bCritical);
+				var ext = new X509Extension(strOid, buffer, bCritical);
 				// A false return from the handler stops the walk and still returns 0.
 				if (!this.OnContainerExtension(ext))
 				{
 					break;
 				}
 				// The first call passes 1; every later call clears bit 0.
-				dwParam &= 0xfffffffe;
+				dwFlags &= 0xfffffffe;
 			}
 			return 0;
 		}
