@@ -76,17 +76,14 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
             }
         }
 
-        public static IntPtr AddOffset(IntPtr pcbData, int offset)
+        public static IntPtr AddOffset(IntPtr pointer, int offset)
         {
             unchecked
             {
                 // A negative offset becomes a huge unsigned value, and the unchecked sum wraps
                 // around, so it acts as subtraction. For example, 0x1000 plus -16 gives 0x0FF0. On
                 // a 32-bit process, the IntPtr constructor throws if the result does not fit.
-                ulong pcbData2 = (ulong) pcbData.ToInt64();
-                ulong offset2 = (ulong) offset;
-                ulong pcbData3 = pcbData2 + offset2;
-                return new IntPtr((long) pcbData3);
+                return new IntPtr((long) ((ulong) pointer.ToInt64() + (ulong) offset));
             }
         }
     }

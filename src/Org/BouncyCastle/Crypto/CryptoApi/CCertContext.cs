@@ -4,22 +4,6 @@ using System.Text;
 using System.Runtime.InteropServices.ComTypes;
 using System.Security.Cryptography.X509Certificates;
 
-using OidIdType = System.IntPtr;
-using PwstrType = System.IntPtr;
-using PstrType = System.IntPtr;
-using RegloadNotifyFunc = System.IntPtr;
-using RegloadSuciFunc = System.IntPtr;
-using RegloadSuiFunc = System.IntPtr;
-using RegloadSubjectSubjectFunc = System.IntPtr;
-using RegloadoidsIndirectDataFunc = System.IntPtr;
-using SveaGetSubjectFunc = System.IntPtr;
-using SveaLoadFunc = System.IntPtr;
-using SveaSubjectFunc = System.IntPtr;
-using SveaVerifySignatureFunc = System.IntPtr;
-using WincryptCerts = System.IntPtr;
-using SCARD_DWORD = System.Int32;
-using LWSTATUS = System.Int32;
-
 namespace Org.BouncyCastle.Crypto.CryptoApi
 {
     /// <summary>
@@ -303,13 +287,13 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
             pszNameString = "";
             // A buffer of 256 UTF-16 characters is offered. pvTypePara is passed by reference so
             // that CERT_NAME_STR_TYPE can receive its string-format flags.
-            uint num = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, sb, cwchCount);
-            if (num == 0) {
+            uint cch = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, sb, cwchCount);
+            if (cch == 0) {
                 var err = Marshal.GetLastWin32Error();
                 if (err == NativeMethods.ERROR_MORE_DATA) {
-                    sb.EnsureCapacity((int)num);
-                    num = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, sb, cwchCount);
-                    if (num == 0) {
+                    sb.EnsureCapacity((int)cch);
+                    cch = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, sb, cwchCount);
+                    if (cch == 0) {
                         return AtlMethods.AtlHresultFromLastError();
                     }
                 }
@@ -319,7 +303,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
             }
             // A name that does not fit is cut to the buffer without an error, so a full buffer is
             // filled again at the size that a call without a buffer reports.
-            if (num == cwchCount) {
+            if (cch == cwchCount) {
                 cwchCount = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, null, 0);
                 sb.EnsureCapacity((int)cwchCount);
                 NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, ref pvTypePara, sb, cwchCount);
@@ -338,13 +322,13 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
             // type parameter, which the email, display, DNS, URL and UPN name types use.
             byte[] pvStructInfo = pvTypePara == null ? null : enc.GetBytes(pvTypePara + "\0");
             pszNameString = "";
-            uint num = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
-            if (num == 0) {
+            uint cch = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
+            if (cch == 0) {
                 var err = Marshal.GetLastWin32Error();
                 if (err == NativeMethods.ERROR_MORE_DATA) {
-                    sb.EnsureCapacity((int)num);
-                    num = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
-                    if (num == 0) {
+                    sb.EnsureCapacity((int)cch);
+                    cch = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
+                    if (cch == 0) {
                         return AtlMethods.AtlHresultFromLastError();
                     }
                 }
@@ -352,7 +336,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                     return AtlMethods.AtlHresultFromLastError();
                 }
             }
-            if (num == cwchCount) {
+            if (cch == cwchCount) {
                 cwchCount = NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, null, 0);
                 sb.EnsureCapacity((int)cwchCount);
                 NativeMethods.CertGetNameString(m_pUserCert, dwType, dwFlags, pvStructInfo, sb, cwchCount);
@@ -465,7 +449,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
         #endregion - Action -
 
-        #region - Actionor -
+        #region - Accessor -
 
         /// <summary>
         /// 衍生功能函数，返回托管码->非托管码的转换过的引用
@@ -854,21 +838,21 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
                     // rgExtension points to cExtension consecutive CERT_EXTENSION structures,
                     // which are indexed in place.
                     CERT_EXTENSION* pExt = (CERT_EXTENSION*)pInfo->rgExtension;
-                    String _Value = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pExt[count].pszObjId);
-                    Byte[] _Oid = new byte[pExt[count].Value.cbData];
+                    String oid = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(pExt[count].pszObjId);
+                    Byte[] value = new byte[pExt[count].Value.cbData];
 
                     // Each extension value is copied into managed memory, so the returned
                     // collection does not depend on the handle staying open.
-                    Marshal.Copy(pExt[count].Value.pbData, _Oid, 0, (int)pExt[count].Value.cbData);
+                    Marshal.Copy(pExt[count].Value.pbData, value, 0, (int)pExt[count].Value.cbData);
                     // The critical flag is carried into each X509Extension unchanged.
-                    bool flag = pExt[count].fCritical;
-                    X509Extension ext = new X509Extension(_Value, _Oid, flag);
+                    bool critical = pExt[count].fCritical;
+                    X509Extension ext = new X509Extension(oid, value, critical);
                     exts.Add(ext);
                 }
                 return exts;
             }
         }
 
-        #endregion - Actionor -
+        #endregion - Accessor -
     }
 }

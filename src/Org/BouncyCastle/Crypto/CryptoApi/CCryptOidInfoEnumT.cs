@@ -16,8 +16,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 				_info.SetHandle(pInfo);
 				return OnOidInfo(_info);
 			};
-			bool flag = NativeMethods.CryptEnumOIDInfo(dwGroupId, 0u, IntPtr.Zero, callback);
-			if (!flag)
+			if (!NativeMethods.CryptEnumOIDInfo(dwGroupId, 0u, IntPtr.Zero, callback))
 			{
 				// Failure returns 1, not an HRESULT.
 				return 1;

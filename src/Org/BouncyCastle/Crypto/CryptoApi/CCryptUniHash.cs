@@ -18,10 +18,10 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 				throw new ArgumentNullException("Prov");
 			}
 			HCRYPTKEY hKey = new HCRYPTKEY();
-			int num = HCRYPTHASH.CryptCreateHash(Prov.GetHandle, algID, hKey, 0u, out this.m_hHash);
-			if (WinError.FAILED(num))
+			int hr = HCRYPTHASH.CryptCreateHash(Prov.GetHandle, algID, hKey, 0u, out this.m_hHash);
+			if (WinError.FAILED(hr))
 			{
-				return num;
+				return hr;
 			}
 			return 0;
 		}
@@ -39,10 +39,10 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			var info = new CCryptOidInfo();
 			// Resolves the object identifier through the OID lookup with group 1u, then reuses the
 			// algorithm-id overload, so its checks and error codes apply here too.
-			int num = info.InitializeByOid(oid, 1u);
-			if (WinError.FAILED(num))
+			int hr = info.InitializeByOid(oid, 1u);
+			if (WinError.FAILED(hr))
 			{
-				return num;
+				return hr;
 			}
 			return this.Initialize(Prov, info.Algid);
 		}

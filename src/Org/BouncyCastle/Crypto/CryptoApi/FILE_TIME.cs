@@ -17,8 +17,7 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 
 		public long ToTicks()
 		{
-			long num = this.ftTimeHigh;
-			return (num << 32) + this.ftTimeLow;
+			return ((long) this.ftTimeHigh << 32) + this.ftTimeLow;
 		}
 	}
 }
