@@ -203,8 +203,8 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 			pbData = new byte[dwLen];
 			if (!NativeMethods.CryptGetHashParam(m_hHash, dwParam, pbData, ref dwLen, dwFlags))
 			{
-				// If the call fails with ERROR_MORE_DATA, the buffer is grown to the length reported in
-				// dwLen and the call is retried once. On success the array is trimmed to dwLen,
+				// If the call fails with ERROR_MORE_DATA, the buffer is grown to the length reported
+				// in dwLen and the call is retried once. On success the array is trimmed to dwLen,
 				// for example 20 bytes for a 160-bit hash value.
 				if (Win32Error.ERROR_MORE_DATA == Marshal.GetLastWin32Error())
 				{

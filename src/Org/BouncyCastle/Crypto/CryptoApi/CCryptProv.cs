@@ -195,9 +195,9 @@ namespace Org.BouncyCastle.Crypto.CryptoApi
 				throw new ObjectDisposedException("m_hProv");
 			}
 
-			// Starts with a 256-byte buffer. If the call fails with ERROR_MORE_DATA, the buffer is grown
-			// to the length written back into dwLen and the call is retried once. Any other error
-			// returns at once.
+			// Starts with a 256-byte buffer. If the call fails with ERROR_MORE_DATA, the buffer is
+			// grown to the length written back into dwLen and the call is retried once. Any other
+			// error returns at once.
 			uint dwLen = 256;
 			pbData = new byte[dwLen];
 			if (!NativeMethods.CryptGetProvParam(m_hProv, dwParam, pbData, ref dwLen, dwFlags))
